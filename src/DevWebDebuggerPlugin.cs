@@ -23,7 +23,7 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger
     {
         private Capabilities _capabilities = new Capabilities();
         private BreakpointList _breakpoints = new BreakpointList();
-        private VuGenCciDebuggerPluginOptions _options = new VuGenCciDebuggerPluginOptions();
+        private Options _options = new Options();
         private UttDebuggerInterfaceState _state = UttDebuggerInterfaceState.Idle;
        
         /// <summary>
@@ -262,7 +262,7 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger
                 case "VugenDebuggerPluginOptions":
                     // A value of another type leaves the options null, and later option reads or
                     // writes then throw.
-                    _options = value as VuGenCciDebuggerPluginOptions;
+                    _options = value as Options;
                     break;
 
                 case "UseAnimatedRun":
@@ -311,7 +311,7 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger
                 // port, so starting is refused.
                 if (_nodeInspectorAgent.IsHostAvailable())
                 {
-                    throw new DevWebException(ReplayStrings.Node_Process_Already_Exists);
+                    throw new DevWebException(ReplayStrings.Node_Process_Already_Exists, null);
                 }
 
                 _devWebProcess = new DevWebProcess();

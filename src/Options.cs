@@ -64,6 +64,12 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger
         public bool InActionOnly { get; set; }
 
         /// <summary>
+        /// Specifies that the run pauses at the first line of the script.
+        /// </summary>
+        [DataMember]
+        public bool IsPaused { get; set; }
+
+        /// <summary>
         /// Specifies the section (only action for now) that will be run.
         /// </summary>
         public List<string> RunSection

@@ -8,19 +8,9 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.CallbackProcessor
     /// Background sender that pushes changed parameter values to the editor every
     /// ParametersSendInterval ms, only when something has changed.
     /// </summary>
-    internal class ParametersSender : Sender
+    internal partial class ParametersSender : Sender
     {
         const int MessageBucketCount = 1000;
-        private const int ParametersSendInterval = 400;
-
-        IUttDebuggerInterfaceCallbacks _callbacks;
-        ParametersDictionary _parameters;
-        
-        internal ParametersSender(IUttDebuggerInterfaceCallbacks callbacks, ParametersDictionary parameters)
-        {
-            _callbacks = callbacks;
-            _parameters = parameters;
-        }
 
         protected override void Send()
         {
@@ -53,10 +43,6 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.CallbackProcessor
             }
         }
 
-        protected override string ThreadName => "VugenDebugger Parameters Sender";
-
-        protected override int SendInterval => ParametersSendInterval;
-
         /// <summary>
         /// Wraps one name/value pair as an Info message with sub-type 13 and the pair serialized
         /// into CustomData.
@@ -65,7 +51,7 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.CallbackProcessor
         {
             return new UttDebuggerInterfaceOutputMessageEventArgs()
             {
-                MessageType = UttDebuggerInterfaceOutputMessageType.Info,
+                MessageType = UttDebuggerInterfaceOutputMessageType.Information,
                 SubType = 13,
                 SourcePosition = null,
                 CustomData = VuGen.DebuggerPluginApi.ParameterValue.SerializeToString(name, value),

@@ -6,7 +6,7 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.CallbackProcessor
     /// <summary>
     /// Sends changed parameter values to the editor every 500 ms on its own thread.
     /// </summary>
-    class ParametersSender : Sender
+    partial class ParametersSender : Sender
     {
         private const int ParametersSendInterval = 500;
 
@@ -17,21 +17,6 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.CallbackProcessor
         {
             _callbacks = callbacks;
             _parameters = parameters;
-        }
-
-        protected override void Send()
-        {
-            if (_parameters.HasModified)
-            {
-                List<ModifiedParameter> modified = _parameters.CopyModified();
-
-                foreach (ModifiedParameter param in modified)
-                {
-                    // Each parameter goes out as its own status callback, only with its latest
-                    // value.
-                    _callbacks.StatusChanged(param.Name, param.Value);
-                }
-            }
         }
 
         protected override string ThreadName
