@@ -162,12 +162,15 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger
         }
 
         /// <summary>
-        /// Clears only the file/line index; the id index keeps its entries, and no OnRemove is
-        /// raised.
+        /// Removes each breakpoint as Delete does, so both indexes are emptied and OnRemove is
+        /// raised for each.
         /// </summary>
         public void Clear()
         {
-            _breakpoints.Clear();
+            foreach (var bp in GetAllBreakpoints())
+            {
+                this.Delete(bp.FileName, bp.LineNumber, bp.LineColumn);
+            }
         }
 
         public bool Delete(string fileName, int lineNumber, int lineColumn)

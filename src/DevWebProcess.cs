@@ -31,10 +31,14 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger
                 else
                     throw new DevWebException(string.Format(ReplayStrings.DevWeb_Config_Not_Found, configFile), null);
             }
+            catch (DevWebException)
+            {
+                // A missing runner or config keeps its own message.
+                throw;
+            }
             catch (Exception e)
             {
-                // Every failure, including the not-found exception thrown just above, ends up
-                // wrapped as a parse error for the config path.
+                // Any other failure is a parse error for the config path.
                 throw new DevWebException(string.Format(ReplayStrings.DevWeb_Config_Parse_Error, configFile), e);
             }
 

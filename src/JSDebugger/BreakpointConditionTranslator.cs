@@ -50,7 +50,7 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.JSDebugger
                         {
                             builder.Append(" && ");
                         }
-                        builder.AppendFormat("load.params['{0}']=='{1}'", splitArray[i + 1], value);
+                        builder.AppendFormat("load.params['{0}']=='{1}'", splitArray[i + 1].Trim('\'', '"'), value);
                         // Skips the name, "=" and the first value token; any later value tokens
                         // are read again by the loop.
                         i += 3;
