@@ -92,14 +92,17 @@ namespace Example
                     break;
                 case "break":
                     {
-                        string condition = args.Length > 2 ? args[2] : string.Empty;
-                        _breakpoints[(Path.GetFullPath(args[0]), int.Parse(args[1]))] = condition;
-                        Console.WriteLine("added: {0}", _debugger.Breakpoints.Add(Path.GetFullPath(args[0]), int.Parse(args[1]), 1, condition));
+                        var key = (Path.GetFullPath(args[0]), int.Parse(args[1]));
+                        _breakpoints[key] = args.Length > 2 ? args[2] : string.Empty;
+                        Console.WriteLine("added: {0}", _debugger.Breakpoints.Add(key.Item1, key.Item2, 1, _breakpoints[key]));
                     }
                     break;
                 case "delete":
-                    _breakpoints.Remove((Path.GetFullPath(args[0]), int.Parse(args[1])));
-                    Console.WriteLine("deleted: {0}", _debugger.Breakpoints.Delete(Path.GetFullPath(args[0]), int.Parse(args[1]), 1));
+                    {
+                        var key = (Path.GetFullPath(args[0]), int.Parse(args[1]));
+                        _breakpoints.Remove(key);
+                        Console.WriteLine("deleted: {0}", _debugger.Breakpoints.Delete(key.Item1, key.Item2, 1));
+                    }
                     break;
                 case "clear":
                     _breakpoints.Clear();
