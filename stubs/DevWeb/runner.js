@@ -43,12 +43,11 @@ async function run() {
     }
 }
 
-// Closing the inspector first lets the attached debugger go: node would wait for it otherwise.
-run().then(() => {
-    inspector.close();
-    process.exit(0);
-}, error => {
+run().then(() => 0, error => {
     console.log(`Error: ${error && error.message || error}`);
+    return 1;
+}).then(code => {
+    // Closing the inspector first lets the attached debugger go: node would wait for it otherwise.
     inspector.close();
-    process.exit(1);
+    process.exit(code);
 });
