@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger;
 using IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.CallbackProcessors;
 using IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.JSDebugger;
@@ -151,6 +153,22 @@ namespace DevWebDebugger.Tests
             var parameter = Assert.IsType<UttDebuggerInterfaceOutputMessageEventArgs>(callbacks.Events[0]);
             Assert.Equal((13, "p1=v1"), (parameter.SubType, parameter.CustomData));
             Assert.IsType<UttDebuggerInterfaceStateChangedEventArgs>(callbacks.Events[1]);
+        }
+
+        [Fact]
+        public void TwoThreadsFlushingOneSenderBothFinish()
+        {
+            var processor = new CallbackProcessor(new RecordingCallbacks());
+            var barrier = new Barrier(2);
+            var state = new UttDebuggerInterfaceStateChangedEventArgs { OldState = UttDebuggerInterfaceState.Running, NewState = UttDebuggerInterfaceState.Paused };
+
+            for (int round = 0; round < 3000; round++)
+            {
+                var output = Task.Run(() => { barrier.SignalAndWait(); processor.SendOutputMessage(new UttDebuggerInterfaceOutputMessageEventArgs()); });
+                var stateChange = Task.Run(() => { barrier.SignalAndWait(); processor.StateChanged(state); });
+                Assert.True(Task.WaitAll(new[] { output, stateChange }, 5000), "round " + round + " did not finish");
+            }
+            processor.Shutdown();
         }
 
         [Fact]

@@ -17,6 +17,7 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.CallbackProcessor
         /// </summary>
         ManualResetEvent _pauseEvent = new ManualResetEvent(true);
         Thread _thread;
+        object _lock = new object();
         volatile bool _isShutdown = false;
         volatile bool _notifyAfterSend = false;
 
@@ -77,25 +78,29 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.CallbackProcessor
         /// </summary>
         internal void SendAllAndPause()
         {
-            if (_isShutdown)
+            // One flush request at a time: callers on other threads and Shutdown wait here.
+            lock (_lock)
             {
-                return;
-            }
+                if (_isShutdown)
+                {
+                    return;
+                }
 
-            _notifyAfterSend = true;
-            try
-            {
-                // Cleared before waking the worker so that an older signal cannot satisfy the
-                // wait.
-                _notifyEvent.Reset();
-                _event.Set();
-                _pauseEvent.Set();
-                _notifyEvent.WaitOne();
-                _pauseEvent.Reset();
-            }
-            finally
-            {
-                _notifyAfterSend = false;
+                _notifyAfterSend = true;
+                try
+                {
+                    // Cleared before waking the worker so that an older signal cannot satisfy the
+                    // wait.
+                    _notifyEvent.Reset();
+                    _event.Set();
+                    _pauseEvent.Set();
+                    _notifyEvent.WaitOne();
+                    _pauseEvent.Reset();
+                }
+                finally
+                {
+                    _notifyAfterSend = false;
+                }
             }
         }
 
@@ -106,15 +111,18 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.CallbackProcessor
 
         internal void Shutdown()
         {
-            if (_isShutdown)
+            lock (_lock)
             {
-                return;
+                if (_isShutdown)
+                {
+                    return;
+                }
+                _isShutdown = true;
+                _pauseEvent.Set();
+                _event.Set();
+                // Blocks until the worker exits, so it must not be called from inside Send.
+                _thread.Join();
             }
-            _isShutdown = true;
-            _pauseEvent.Set();
-            _event.Set();
-            // Blocks until the worker exits, so it must not be called from inside Send.
-            _thread.Join();
         }
 
         protected abstract void Send();
