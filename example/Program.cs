@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger;
 using IXVEVO.Utt.DebuggerInterface;
 
@@ -32,6 +33,9 @@ namespace Example
             Console.WriteLine("debugger: {0} ({1})", _factory.Name, _factory.Description);
             Console.WriteLine(Usage);
             _debugger = NewDebugger();
+            IUttDebuggerInterfaceCapabilities capabilities = _debugger.Capabilities;
+            Console.WriteLine("capabilities: {0}", string.Join(", ", typeof(IUttDebuggerInterfaceCapabilities).GetProperties()
+                .Select(property => property.Name + "=" + property.GetValue(capabilities))));
             string line;
             while ((line = Console.ReadLine()) != null)
             {
