@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Threading.Tasks;
 using IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger;
 using IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.CallbackProcessors;
 using IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.JSDebugger;
@@ -164,9 +163,11 @@ namespace DevWebDebugger.Tests
 
             for (int round = 0; round < 3000; round++)
             {
-                var output = Task.Run(() => { barrier.SignalAndWait(); processor.SendOutputMessage(new UttDebuggerInterfaceOutputMessageEventArgs()); });
-                var stateChange = Task.Run(() => { barrier.SignalAndWait(); processor.StateChanged(state); });
-                Assert.True(Task.WaitAll(new[] { output, stateChange }, 5000), "round " + round + " did not finish");
+                var output = new Thread(() => { barrier.SignalAndWait(); processor.SendOutputMessage(new UttDebuggerInterfaceOutputMessageEventArgs()); }) { IsBackground = true };
+                var stateChange = new Thread(() => { barrier.SignalAndWait(); processor.StateChanged(state); }) { IsBackground = true };
+                output.Start();
+                stateChange.Start();
+                Assert.True(output.Join(5000) && stateChange.Join(5000), "round " + round + " did not finish");
             }
             processor.Shutdown();
         }
