@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger;
 using IXVEVO.LR.VuGen.DevWebIntegration.Common;
 using IXVEVO.Utt.DebuggerInterface;
@@ -182,6 +183,9 @@ namespace DevWebDebugger.Tests
             {
                 run.Start();
                 run.Callbacks.WaitFor(c => c.Messages.Any(m => m.Message == "Starting iteration 1"));
+                // The line is out before console.log returns: a pause this early may stop in
+                // Node's own code, so the script is given time to reach its loop.
+                Thread.Sleep(1000);
 
                 IUttDebuggerInterfaceSourcePosition position = run.Debugger.Pause();
 
