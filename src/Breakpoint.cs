@@ -88,18 +88,21 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger
         public event EventHandler<Breakpoint> OnRemove;
 
         /// <summary>
-        /// Not locked, unlike Add and Delete; the column is not part of the lookup.
+        /// Locked like Add and Delete; the column is not part of the lookup.
         /// </summary>
         internal Breakpoint Find(String fileName, int lineNumber)
         {
             BreakpointKey key = new BreakpointKey(fileName, lineNumber);
-            if (!_breakpoints.ContainsKey(key))
+            lock (_lock)
             {
-                return null;
-            }
-            else
-            {
-                return _breakpoints[key];
+                if (!_breakpoints.ContainsKey(key))
+                {
+                    return null;
+                }
+                else
+                {
+                    return _breakpoints[key];
+                }
             }
         }
 
@@ -118,13 +121,16 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger
         /// </summary>
         internal Breakpoint FindById(String id)
         {
-            if(!_validBreakpoints.ContainsKey(id))
+            lock (_lock)
             {
-                return null;
-            }
-            else
-            {
-                return _validBreakpoints[id];
+                if(!_validBreakpoints.ContainsKey(id))
+                {
+                    return null;
+                }
+                else
+                {
+                    return _validBreakpoints[id];
+                }
             }
         }
 
@@ -134,11 +140,14 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger
         /// </summary>
         public void SetId(string fileName, int lineNumber, string id)
         {
-            Breakpoint bp = Find(fileName, lineNumber);
-            if(bp != null)
+            lock (_lock)
             {
-                bp.Id = id;
-                _validBreakpoints[id] = bp;
+                Breakpoint bp = Find(fileName, lineNumber);
+                if(bp != null)
+                {
+                    bp.Id = id;
+                    _validBreakpoints[id] = bp;
+                }
             }
         }
 
@@ -162,14 +171,17 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger
         }
 
         /// <summary>
-        /// Removes each breakpoint as Delete does, so both indexes are emptied and OnRemove is
-        /// raised for each.
+        /// Removes each breakpoint as Delete does, under the same lock, so both indexes are emptied
+        /// and OnRemove is raised for each.
         /// </summary>
         public void Clear()
         {
-            foreach (var bp in GetAllBreakpoints())
+            lock (_lock)
             {
-                this.Delete(bp.FileName, bp.LineNumber, bp.LineColumn);
+                foreach (var bp in GetAllBreakpoints())
+                {
+                    this.Delete(bp.FileName, bp.LineNumber, bp.LineColumn);
+                }
             }
         }
 

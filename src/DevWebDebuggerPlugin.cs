@@ -43,6 +43,7 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger
         private Position _lastStepPosition = null;
         private CallStack _currentCallStack = new CallStack();
         private ManualResetEvent _stepFinishedEvent = new ManualResetEvent(false);
+        private ManualResetEvent _exitedEvent = new ManualResetEvent(false);
 
         private bool _firstLineArrived = false;
         private string _usrScriptFolder;
@@ -132,8 +133,8 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger
         }
 
         /// <summary>
-        /// Blocks the caller until the inspector reports a result for the expression; there is no
-        /// timeout.
+        /// Blocks the caller until the inspector reports a result for the expression or the run
+        /// exits; there is no timeout.
         /// </summary>
         public IUttDebuggerInterfaceWatch EvaluateExpression(string expression, string stackFrameId)
         {
@@ -158,7 +159,7 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger
             // this wait.
             result.Ready.Reset();
             _nodeInspectorAgent.EvaluateExpression(expression, stackFrameId);
-            result.Ready.WaitOne();
+            WaitHandle.WaitAny(new WaitHandle[] { result.Ready, _exitedEvent });
             VariableValue value = new VariableValue();
             value.Name = expression;
             value.Value = result.Value;
@@ -603,9 +604,10 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger
                     {
                         _exited = true;
                         State = UttDebuggerInterfaceState.Idle;
-                        // Releases any caller still blocked in Pause or a step so it does not hang
-                        // after exit.
+                        // Releases any caller still blocked in Pause, a step or a watch so it does
+                        // not hang after exit.
                         _stepFinishedEvent.Set();
+                        _exitedEvent.Set();
                     }
                 }
             }
@@ -630,7 +632,7 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger
             }
         }
 
-        private void HandleException(Exception ex)
+        public void HandleException(Exception ex)
         {
             var output = new UttDebuggerInterfaceOutputMessageEventArgs();
             output.Message = ex.Message;

@@ -332,8 +332,14 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger
                     // time, so Started stays true and Stop can be retried.
                     if(exited = TerminateProcess(_process))
                     {
+                        _process.Dispose();
                         _process = null;
                     }
+                }
+                else
+                {
+                    // A process that has ended by itself is let go too, so Start can run again.
+                    _process = null;
                 }
             }
             catch (Exception e)

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger;
 using IXVEVO.LR.VuGen.DevWebIntegration.Common;
 using IXVEVO.Utt.DebuggerInterface;
@@ -226,6 +227,12 @@ namespace DevWebDebugger.Tests
                 IUttDebuggerInterfaceVariableValue value = run.Debugger.EvaluateExpression("a + 1", run.TopFrame.Id).Value;
                 Assert.Equal(("2", "number", UttDebuggerInterfaceVariableValueState.Normal), (value.Value, value.TypeName, value.State));
                 Assert.Equal(UttDebuggerInterfaceVariableValueState.Unknown, run.Debugger.EvaluateExpression("nope", run.TopFrame.Id).Value.State);
+
+                // A watch that ends the script gets no result: the run's exit releases it.
+                var ending = Task.Run(() => run.Debugger.EvaluateExpression("process.exit(0)", run.TopFrame.Id));
+                Assert.True(ending.Wait(20000));
+                Assert.Equal(UttDebuggerInterfaceVariableValueState.Unknown, ending.Result.Value.State);
+                foreach (var m in run.Callbacks.Messages) Console.Error.WriteLine("MSG " + m.MessageType + " " + m.Message);
             }
         }
 
@@ -283,6 +290,26 @@ namespace DevWebDebugger.Tests
             debugger.SetCallbacks(new RecordingCallbacks());
 
             Assert.Throws<ArgumentException>(() => debugger.Start("-script main.js"));
+        }
+
+        [Fact]
+        public void RunnerThatEndedByItselfStartsAgain()
+        {
+            string runner = Directory.CreateTempSubdirectory("runner-").FullName;
+            string exe = Path.Combine(runner, "DevWeb.exe");
+            File.WriteAllText(exe, "#!/bin/sh\n");
+            File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            Environment.SetEnvironmentVariable("DEVWEB_PATH", runner);
+            var process = new DevWebProcess();
+            int exits = 0;
+            process.Exited += (sender, e) => Interlocked.Increment(ref exits);
+
+            for (int run = 1; run <= 2; run++)
+            {
+                Assert.True(process.Start(runner));
+                Assert.True(SpinWait.SpinUntil(() => exits == run, 10000));
+                process.Stop();
+            }
         }
 
         [Theory]

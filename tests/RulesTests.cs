@@ -1,7 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger;
 using IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.CallbackProcessors;
 using IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.JSDebugger;
@@ -29,6 +31,7 @@ namespace DevWebDebugger.Tests
             public RuntimeStackTrace AsyncStackTrace;
 
             public void Resumed() => Calls.Add("resumed");
+            public void HandleException(Exception ex) => Calls.Add("error " + ex.Message);
             public void Paused(string fileName, int lineNumber, string hitBreakpoint) => Calls.Add($"paused {fileName}:{lineNumber} {hitBreakpoint}");
             public void EvaluateResultGot(string expression, string value, string type) => Calls.Add($"evaluated {expression} = {value} ({type})");
             public void BreakpointSet(string breakpointId, string fileName, int lineNumber, string actualFileName, int actualLineNumber)
@@ -121,6 +124,29 @@ namespace DevWebDebugger.Tests
         }
 
         [Fact]
+        public void IdsSetWhileAnotherThreadAddsAndDeletesStayWithTheirBreakpoints()
+        {
+            var list = new BreakpointList();
+            var writer = Task.Run(() =>
+            {
+                for (int i = 0; i < 200000; i++)
+                {
+                    list.Add("/s/main.js", i % 100, 1, string.Empty);
+                    list.Delete("/s/main.js", (i + 50) % 100, 1);
+                }
+            });
+            DateTime deadline = DateTime.UtcNow.AddSeconds(20);
+            for (int i = 0; !writer.IsCompleted && DateTime.UtcNow < deadline; i++)
+            {
+                list.SetId("/s/main.js", i % 100, "bp" + i % 100);
+            }
+
+            Assert.True(writer.Wait(1000));
+            Assert.All(Enumerable.Range(0, 100).Select(i => list.FindById("bp" + i)).Where(bp => bp != null),
+                bp => Assert.Same(bp, list.Find(bp.FileName, bp.LineNumber)));
+        }
+
+        [Fact]
         public void CallStackTagsAsyncParents()
         {
             var stack = new CallStack();
@@ -154,8 +180,10 @@ namespace DevWebDebugger.Tests
             Assert.IsType<UttDebuggerInterfaceStateChangedEventArgs>(callbacks.Events[1]);
         }
 
-        [Fact]
-        public void TwoThreadsFlushingOneSenderBothFinish()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void TwoThreadsFlushingOrShuttingDownOneSenderBothFinish(bool shutdown)
         {
             var processor = new CallbackProcessor(new RecordingCallbacks());
             var barrier = new Barrier(2);
@@ -163,8 +191,9 @@ namespace DevWebDebugger.Tests
 
             for (int round = 0; round < 3000; round++)
             {
+                processor = shutdown ? new CallbackProcessor(new RecordingCallbacks()) : processor;
                 var output = new Thread(() => { barrier.SignalAndWait(); processor.SendOutputMessage(new UttDebuggerInterfaceOutputMessageEventArgs()); }) { IsBackground = true };
-                var stateChange = new Thread(() => { barrier.SignalAndWait(); processor.StateChanged(state); }) { IsBackground = true };
+                var stateChange = new Thread(() => { barrier.SignalAndWait(); if (shutdown) processor.Shutdown(); else processor.StateChanged(state); }) { IsBackground = true };
                 output.Start();
                 stateChange.Start();
                 Assert.True(output.Join(5000) && stateChange.Join(5000), "round " + round + " did not finish");

@@ -29,6 +29,11 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.JSDebugger
                 {
                     if (i + 2 < splitArray.Length)
                     {
+                        // Each test is joined to earlier output with &&.
+                        if (builder.Length > 0)
+                        {
+                            builder.Append(" && ");
+                        }
                         // An iteration condition writes "=" as "==", and any other operator is
                         // copied as it is; "iteration > 11" gives
                         // load.config.runtime.iteration>11.
@@ -41,19 +46,23 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.JSDebugger
                 {
                     if (i + 3 < splitArray.Length)
                     {
-                        // The value is taken from after the last "= " in the whole condition and
-                        // has quotes and spaces trimmed, so a value containing spaces stays whole.
-                        var value = condition.Substring(condition.LastIndexOf("= ") + 2).Trim('\'', '"', ' ');
-                        // A parameter test is joined to earlier output with &&; an iteration test
-                        // is not.
+                        // The value runs from the token after "=" to the token that closes its
+                        // quote and has quotes and spaces trimmed, so a value containing spaces
+                        // stays whole and a later test keeps its own value.
+                        int end = i + 3;
+                        var value = splitArray[end];
+                        while ((value.StartsWith("'") || value.StartsWith("\"")) && (value.Length == 1 || value[value.Length - 1] != value[0]) && end + 1 < splitArray.Length)
+                        {
+                            value += " " + splitArray[++end];
+                        }
+                        value = value.Trim('\'', '"', ' ');
                         if (builder.Length > 0)
                         {
                             builder.Append(" && ");
                         }
                         builder.AppendFormat("load.params['{0}']=='{1}'", splitArray[i + 1].Trim('\'', '"'), value);
-                        // Skips the name, "=" and the first value token; any later value tokens
-                        // are read again by the loop.
-                        i += 3;
+                        // Skips the name, "=" and the value's tokens.
+                        i = end;
                     }
                 }
             }

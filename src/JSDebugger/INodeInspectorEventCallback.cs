@@ -32,5 +32,6 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.JSDebugger
         /// actualFileName and actualLineNumber are currently always empty and -1.
         /// </summary>
         void BreakpointSet(string breakpointId, string fileName, int lineNumber, string actualFileName, int actualLineNumber);
+        void HandleException(System.Exception ex);
     }
 }

@@ -72,6 +72,12 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.JSDebugger
                         {
                             var scriptId = param["scriptId"].ToString();
                             var name = param["url"].ToString();
+                            // A script with no URL, such as code compiled at runtime, is left out
+                            // of the map and keeps its id as its name.
+                            if (string.IsNullOrEmpty(name))
+                            {
+                                break;
+                            }
                             // Relative script URLs are resolved against the script folder so they
                             // match the file paths the editor uses.
                             if (!Path.IsPathRooted(name))

@@ -118,8 +118,9 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.JSDebugger
 
         private void OnError(object sender, ErrorEventArgs e)
         {
-            // Raised on the websocket's event thread, not on the caller's thread.
-            throw new NodeInspectorException(string.Format("Debug channel closed by error: {0}", e.Message), e.Exception);
+            // Raised on the websocket's event thread, where no caller would catch a throw, so the
+            // error is handed to the session.
+            _callbackProcessor.HandleException(new NodeInspectorException(string.Format("Debug channel closed by error: {0}", e.Message), e.Exception));
         }
 
         private void InternalConnect()
