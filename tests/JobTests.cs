@@ -216,7 +216,7 @@ namespace DevWebDebugger.Tests
         }
 
         [Fact]
-        public void WatchGivesValueAndType()
+        public async Task WatchGivesValueAndType()
         {
             using (var run = new ScriptRun(Steps))
             {
@@ -230,9 +230,7 @@ namespace DevWebDebugger.Tests
 
                 // A watch that ends the script gets no result: the run's exit releases it.
                 var ending = Task.Run(() => run.Debugger.EvaluateExpression("process.exit(0)", run.TopFrame.Id));
-                Assert.True(ending.Wait(20000));
-                Assert.Equal(UttDebuggerInterfaceVariableValueState.Unknown, ending.Result.Value.State);
-                foreach (var m in run.Callbacks.Messages) Console.Error.WriteLine("MSG " + m.MessageType + " " + m.Message);
+                Assert.Equal(UttDebuggerInterfaceVariableValueState.Unknown, (await ending.WaitAsync(TimeSpan.FromSeconds(20))).Value.State);
             }
         }
 
@@ -297,8 +295,7 @@ namespace DevWebDebugger.Tests
         {
             string runner = Directory.CreateTempSubdirectory("runner-").FullName;
             string exe = Path.Combine(runner, "DevWeb.exe");
-            File.WriteAllText(exe, "#!/bin/sh\n");
-            File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            File.Copy("/bin/true", exe);
             Environment.SetEnvironmentVariable("DEVWEB_PATH", runner);
             var process = new DevWebProcess();
             int exits = 0;

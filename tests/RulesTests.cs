@@ -124,7 +124,7 @@ namespace DevWebDebugger.Tests
         }
 
         [Fact]
-        public void IdsSetWhileAnotherThreadAddsAndDeletesStayWithTheirBreakpoints()
+        public async Task IdsSetWhileAnotherThreadAddsAndDeletesStayWithTheirBreakpoints()
         {
             var list = new BreakpointList();
             var writer = Task.Run(() =>
@@ -141,7 +141,7 @@ namespace DevWebDebugger.Tests
                 list.SetId("/s/main.js", i % 100, "bp" + i % 100);
             }
 
-            Assert.True(writer.Wait(1000));
+            await writer.WaitAsync(TimeSpan.FromSeconds(1));
             Assert.All(Enumerable.Range(0, 100).Select(i => list.FindById("bp" + i)).Where(bp => bp != null),
                 bp => Assert.Same(bp, list.Find(bp.FileName, bp.LineNumber)));
         }
