@@ -123,13 +123,13 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger
         {
             lock (_lock)
             {
-                if(!_validBreakpoints.ContainsKey(id))
+                if(!_breakpointsById.ContainsKey(id))
                 {
                     return null;
                 }
                 else
                 {
-                    return _validBreakpoints[id];
+                    return _breakpointsById[id];
                 }
             }
         }
@@ -146,7 +146,7 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger
                 if(bp != null)
                 {
                     bp.Id = id;
-                    _validBreakpoints[id] = bp;
+                    _breakpointsById[id] = bp;
                 }
             }
         }
@@ -197,7 +197,7 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger
 
                 // Removing an id that is not present is a no-op, but an empty Id is still a valid
                 // dictionary key, so this must run before the file/line entry goes away.
-                _validBreakpoints.Remove(bp.Id);
+                _breakpointsById.Remove(bp.Id);
                 bool ret = _breakpoints.Remove(key);
                 // Raised inside the lock, so handlers run while other Add or Delete calls are
                 // blocked.
@@ -225,7 +225,7 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger
         }
 
         Dictionary<BreakpointKey, Breakpoint> _breakpoints = new Dictionary<BreakpointKey, Breakpoint>(new BreakpointKeyEqualityComparer());
-        Dictionary<string, Breakpoint> _validBreakpoints = new Dictionary<String, Breakpoint>();
+        Dictionary<string, Breakpoint> _breakpointsById = new Dictionary<String, Breakpoint>();
         object _lock = new object();
     }
 

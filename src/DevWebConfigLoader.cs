@@ -29,11 +29,11 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger
                 YamlMappingNode jsinspector = (YamlMappingNode)mapping.Children[new YamlScalarNode("jsInspector")];
                 if (jsinspector != null)
                 {
-                    YamlNode node1 = jsinspector.Children[new YamlScalarNode("address")];
-                    YamlNode node2 = jsinspector.Children[new YamlScalarNode("port")];
-                    if (node1 != null && node2 != null)
+                    YamlNode addressNode = jsinspector.Children[new YamlScalarNode("address")];
+                    YamlNode portNode = jsinspector.Children[new YamlScalarNode("port")];
+                    if (addressNode != null && portNode != null)
                     {
-                        inspectorHost = string.Format("{0}:{1}", node1, node2);
+                        inspectorHost = string.Format("{0}:{1}", addressNode, portNode);
                     }
                 }
             }

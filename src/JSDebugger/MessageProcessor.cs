@@ -29,7 +29,7 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.JSDebugger
     public class MessageProcessor
     {
         private int _sendMsgId;
-        private INodeInspectorEventCallback _callbackProcessor;
+        private INodeInspectorEventCallback _eventCallback;
         private string _vuserScriptFolder;
         /// <summary>
         /// Both maps are kept in step so that a re-parsed script replaces its old id.
@@ -45,9 +45,9 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.JSDebugger
         /// </summary>
         private Dictionary<int, Location> _breakpoints = new Dictionary<int, Location>();
 
-        public MessageProcessor(INodeInspectorEventCallback callbackProcessor, string vuserScriptFolder)
+        public MessageProcessor(INodeInspectorEventCallback eventCallback, string vuserScriptFolder)
         {
-            _callbackProcessor = callbackProcessor;
+            _eventCallback = eventCallback;
             _vuserScriptFolder = vuserScriptFolder;
         }
 
@@ -66,7 +66,7 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.JSDebugger
                 switch (methodName)
                 {
                     case "Debugger.resumed":
-                        _callbackProcessor.Resumed();
+                        _eventCallback.Resumed();
                         break;
                     case "Debugger.scriptParsed":
                         {
@@ -98,15 +98,15 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.JSDebugger
                         break;
                     case "Debugger.paused":
                         {
-                            PausedParams ploc = null;
-                            ploc = param.ToObject(typeof(PausedParams)) as PausedParams;
+                            PausedParams pausedParams = null;
+                            pausedParams = param.ToObject(typeof(PausedParams)) as PausedParams;
 
                             var fileName = string.Empty;
                             var lineNumber = 0;
                             var hitBreakpoint = string.Empty;
 
                             // call stack info
-                            var callStacks = ploc?.callFrames;
+                            var callStacks = pausedParams?.callFrames;
                             if (callStacks != null && callStacks.Count > 0)
                             {
                                 foreach (var frame in callStacks)
@@ -124,12 +124,12 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.JSDebugger
                             }
 
                             // The reason to pause
-                            if (ploc != null && ploc.hitBreakpoints?.Count > 0)
+                            if (pausedParams != null && pausedParams.hitBreakpoints?.Count > 0)
                             {
-                                hitBreakpoint = ploc.hitBreakpoints[0];
+                                hitBreakpoint = pausedParams.hitBreakpoints[0];
                             }
 
-                            var asyncStack = ploc?.asyncStackTrace;
+                            var asyncStack = pausedParams?.asyncStackTrace;
                             // Walks the chain of async parents, changing each frame the same way
                             // as the sync frames.
                             while (asyncStack != null && asyncStack.callFrames != null)
@@ -151,8 +151,8 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.JSDebugger
                                 asyncStack = asyncStack.parent;
                             }
 
-                            _callbackProcessor.CallStackGot(callStacks, ploc?.asyncStackTrace);
-                            _callbackProcessor.Paused(fileName, lineNumber, hitBreakpoint);
+                            _eventCallback.CallStackGot(callStacks, pausedParams?.asyncStackTrace);
+                            _eventCallback.Paused(fileName, lineNumber, hitBreakpoint);
                         }
                         break;
                     case "Debugger.scriptFailedToParse":
@@ -192,7 +192,7 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.JSDebugger
                         }
                     }
 
-                    _callbackProcessor.EvaluateResultGot(expression, resultValue, resultType);
+                    _eventCallback.EvaluateResultGot(expression, resultValue, resultType);
                 }
                 else if (_breakpoints.ContainsKey(id))
                 {
@@ -212,7 +212,7 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.JSDebugger
                     }
                     // The location requested by the editor is passed back, in its original
                     // one-based line numbering.
-                    _callbackProcessor.BreakpointSet(breakpointId, breakpoint.url, (int)breakpoint.lineNumber, actualFileName, actualLineNumber);
+                    _eventCallback.BreakpointSet(breakpointId, breakpoint.url, (int)breakpoint.lineNumber, actualFileName, actualLineNumber);
                 }
             }
         }

@@ -15,18 +15,18 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.JSDebugger
     public class NodeInspectorAgent: IDebugAction
     {
         private WebSocket _client = null;
-        private INodeInspectorEventCallback _callbackProcessor;
+        private INodeInspectorEventCallback _eventCallback;
         private MessageProcessor _messageProcessor;
         private string _host;
         private string _wsDebuggerUrl;
         private volatile bool _stop = false;
         private object _lock = new object();
 
-        public NodeInspectorAgent(string host, INodeInspectorEventCallback callbackProcessor, string vuserScriptFolder)
+        public NodeInspectorAgent(string host, INodeInspectorEventCallback eventCallback, string vuserScriptFolder)
         {
             _host = host;
-            _callbackProcessor = callbackProcessor;
-            _messageProcessor = new MessageProcessor(_callbackProcessor, vuserScriptFolder);
+            _eventCallback = eventCallback;
+            _messageProcessor = new MessageProcessor(_eventCallback, vuserScriptFolder);
         }
 
         public void Connect()
@@ -92,11 +92,11 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.JSDebugger
                 return;
             }
 
-            JArray obs = JArray.Parse(strResponse);
-            if (obs != null && obs.Count > 0)
+            JArray targets = JArray.Parse(strResponse);
+            if (targets != null && targets.Count > 0)
             {
                 // Uses the first target listed by /json.
-                JObject jsonObj = obs[0] as JObject;
+                JObject jsonObj = targets[0] as JObject;
                 _wsDebuggerUrl = jsonObj["webSocketDebuggerUrl"].ToString();
             }
         }
@@ -120,7 +120,7 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.JSDebugger
         {
             // Raised on the websocket's event thread, where no caller would catch a throw, so the
             // error is handed to the session.
-            _callbackProcessor.HandleException(new NodeInspectorException(string.Format("Debug channel closed by error: {0}", e.Message), e.Exception));
+            _eventCallback.HandleException(new NodeInspectorException(string.Format("Debug channel closed by error: {0}", e.Message), e.Exception));
         }
 
         private void InternalConnect()
