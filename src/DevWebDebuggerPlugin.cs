@@ -82,13 +82,12 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger
                         return;
                     }
                     UttDebuggerInterfaceState oldState = _state;
-                    UttDebuggerInterfaceState newState = value;
                     _state = value;
                     if (_callbackProcessor != null)
                     {
                         _callbackProcessor.StateChanged(new UttDebuggerInterfaceStateChangedEventArgs
                         {
-                            NewState = newState,
+                            NewState = value,
                             OldState = oldState
                         });
                     }
@@ -564,7 +563,7 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger
         {
             try
             {
-                (_nodeInspectorAgent)?.Stop();
+                _nodeInspectorAgent?.Stop();
             }
             catch (Exception ex)
             {
@@ -572,7 +571,7 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger
             }
             try
             {
-                (_devWebProcess)?.Stop();
+                _devWebProcess?.Stop();
             }
             catch (Exception ex)
             {

@@ -228,8 +228,7 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger
                 ? string.Format(" -inspect -ide vugen {0}", QuoteArgument(scriptPath))
                 : string.Format(" -inspect -ide vugen -iterations {0} -pacing {1} {2}", iterations, pacing, QuoteArgument(scriptPath));
 
-                ProcessStartInfo startInfo = null;
-                startInfo = new ProcessStartInfo(exe, parameters);
+                ProcessStartInfo startInfo = new ProcessStartInfo(exe, parameters);
                 startInfo.WorkingDirectory = System.IO.Path.GetDirectoryName(exe);
                 startInfo.UseShellExecute = false;
                 startInfo.CreateNoWindow = true;

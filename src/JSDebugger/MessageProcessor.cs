@@ -98,8 +98,7 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.JSDebugger
                         break;
                     case "Debugger.paused":
                         {
-                            PausedParams pausedParams = null;
-                            pausedParams = param.ToObject(typeof(PausedParams)) as PausedParams;
+                            PausedParams pausedParams = param.ToObject(typeof(PausedParams)) as PausedParams;
 
                             var fileName = string.Empty;
                             var lineNumber = 0;
@@ -164,7 +163,7 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.JSDebugger
                         break;
                 }
             }
-            else if (jMsg["id"] is JToken && ((JToken)jMsg["id"]).Type == JTokenType.Integer)
+            else if (jMsg["id"] is JToken && jMsg["id"].Type == JTokenType.Integer)
             {
                 var id = jMsg["id"].Value<int>();
                 // Each reply is removed from its table once handled; replies to other requests are
@@ -212,7 +211,7 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger.JSDebugger
                     }
                     // The location requested by the editor is passed back, in its original
                     // one-based line numbering.
-                    _eventCallback.BreakpointSet(breakpointId, breakpoint.url, (int)breakpoint.lineNumber, actualFileName, actualLineNumber);
+                    _eventCallback.BreakpointSet(breakpointId, breakpoint.url, breakpoint.lineNumber, actualFileName, actualLineNumber);
                 }
             }
         }
