@@ -197,10 +197,10 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger
         {
             switch (name)
             {
-                case "VugenDebuggerPluginOptions":
+                case Options.OptVugenDebuggerPlugin:
                     return _options;
 
-                case "UseAnimatedRun":
+                case Options.OptUseAnimatedRun:
                     return _options.UseAnimatedRun;
 
                 case "IsPaused":
@@ -259,13 +259,13 @@ namespace IXVEVO.LR.Vugen.BackEnd.Debugger.VuGenDevWebDebugger
         {
             switch (name)
             {
-                case "VugenDebuggerPluginOptions":
+                case Options.OptVugenDebuggerPlugin:
                     // A value of another type leaves the options null, and later option reads or
                     // writes then throw.
                     _options = value as Options;
                     break;
 
-                case "UseAnimatedRun":
+                case Options.OptUseAnimatedRun:
                      _options.UseAnimatedRun = (Boolean) value;
                     break;
 
